@@ -126,8 +126,24 @@ namespace DalvaNo
             // The inverse of St's rotation, with perp taken along (-uy, ux).
             double x = along * ux + perp * (-uy), y = along * uy + perp * ux;
             lat = lat0 + y / ThlMath.D2R / ThlMath.Rt;
-            lon = lon0 + x / (ThlMath.D2R / ThlMath.Rt * Math.Cos(lat0 * ThlMath.D2R));
+            lon = lon0 + x / (ThlMath.D2R * ThlMath.Rt * Math.Cos(lat0 * ThlMath.D2R));
         }
+    }
+
+    /// <summary>One radar observation of an aircraft: position [deg], altitude [ft], ground speed [kt],
+    /// true heading [deg] and time [s].</summary>
+    public struct ThlObs
+    {
+        public double lat, lon, altFt, gsKt, hdgTrue, t;
+    }
+
+    /// <summary>A runway end's verdict: lit, lit by a predicted conflict, the armed aircraft, the
+    /// hazard and its along-runway position (0 when not reported).</summary>
+    public struct ThlResult
+    {
+        public bool on, predicted;
+        public string armed, hazard;
+        public double hazardT;
     }
 
     public class ThlMonitor

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -100,6 +101,16 @@ namespace DalvaNo.Tests
             api.SetToken("tok-other");
             return api;
         }
+
+        /// <summary>XDVN's claims as the server holds them, read by another controller.</summary>
+        public Dictionary<string, RunwayClaims> ServerClaims() => Task.Run(() => Other().GetClaimsAsync("XDVN")).Result;
+
+        /// <summary>A radar track from the host, on the ground, standing still on a heading of 090.</summary>
+        public void Radar(string callsign, double lat, double lon) => Gui(() => Main.Plugins[0].OnRadarTrackUpdate(new RDP.RadarTrack
+        {
+            ActualAircraft = new NetworkPilot { Callsign = callsign }, LatLong = new Coordinate { Latitude = lat, Longitude = lon },
+            GroundSpeed = 0, Heading = 90, CorrectedAltitude = 20
+        }));
 
         public static T Field<T>(object o, string name) =>
             (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);

@@ -39,9 +39,7 @@ namespace DalvaNo.Tests
             var w = _host.Window();
             _host.Gui(() => Session.AddAirport("XDVN"));
             // JST3 is listed in the server's dalvano-active.txt; it stands still, so its dot is blue.
-            var track = new RDP.RadarTrack { ActualAircraft = new NetworkPilot { Callsign = "JST3" },
-                LatLong = new Coordinate { Latitude = 9.9985, Longitude = 19.995 }, GroundSpeed = 0, Heading = 90, CorrectedAltitude = 20 };
-            _host.Gui(() => _host.Main.Plugins[0].OnRadarTrackUpdate(track));
+            _host.Radar("JST3", 9.9985, 19.995);
             Assert.Contains(TrafficStore.Snapshot(), t => t.Callsign == "JST3" && t.Lat == 9.9985);
             Assert.True(_host.Until(() => Session.ActiveCallsigns.Contains("JST3"), 20));
             var map = Host.Field<AirportMapControl>(w, "_map");
@@ -76,12 +74,12 @@ namespace DalvaNo.Tests
             Thread.Sleep(2000);
             _host.Gui(() => Network.Connect(Host.Me));
             Thread.Sleep(4500);
-            Assert.True(_host.Gui(async () => (await _host.Other().GetClaimsAsync("XDVN")).ContainsKey("09/27")));
+            Assert.True(_host.ServerClaims().ContainsKey("09/27"));
 
             _host.Gui(() => Network.Disconnect());
             Assert.True(_host.Until(() => Session.Airports["XDVN"].MyRunways.Count == 0, 8));
             Assert.True(_host.Until(() => _host.Log.ToString().Contains("POST /api/claims/releaseAll")));
-            Assert.False(_host.Gui(async () => (await _host.Other().GetClaimsAsync("XDVN")).ContainsKey("09/27")));
+            Assert.False(_host.ServerClaims().ContainsKey("09/27"));
         }
 
         [Fact]
@@ -94,7 +92,7 @@ namespace DalvaNo.Tests
             {
                 _host.Gui(() => _host.Main.Close());
                 _host.Started();
-                Assert.False(new Api(_host.Url).GetClaimsAsync("XDVN").Result.ContainsKey("18/36"));
+                Assert.False(_host.ServerClaims().ContainsKey("18/36"));
             }
             Assert.Equal(before + 1, Count(_host.Log.ToString(), "POST /api/claims/releaseAll"));
         }

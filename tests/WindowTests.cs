@@ -20,12 +20,12 @@ namespace DalvaNo.Tests
         public WindowTests(Host host) { _host = host; _host.Reset(); _w = _host.Window(); }
 
         private static T Run<T>(Func<Task<T>> f) => Task.Run(f).Result;
+        private static void Run(Func<Task> f) => Task.Run(f).Wait();
         private string Status => _host.Gui(() => Field<Label>(_w, "_status").Text);
         private TreeView Tree => Field<TreeView>(_w, "_tree");
         private AirportMapControl Map => Field<AirportMapControl>(_w, "_map");
         private TextBox IcaoBox => Field<TextBox>(_w, "_icaoBox");
-        private RunwayClaims Claims(string rwy) =>
-            Run(() => _host.Other().GetClaimsAsync("XDVN")).TryGetValue(rwy, out var c) ? c : new RunwayClaims();
+        private RunwayClaims Claims(string rwy) => _host.ServerClaims().TryGetValue(rwy, out var c) ? c : new RunwayClaims();
         private bool? Server(string id) =>
             Run(() => _host.Other().GetStatusAsync("XDVN")).TryGetValue(id, out var on) ? on : (bool?)null;
 
@@ -61,7 +61,7 @@ namespace DalvaNo.Tests
             var api = new Api(_host.Url);
             api.SetToken("tok-j3");
             Assert.True(Run(() => api.GetClaimsAsync("XDVN"))["09/27"].Bar.Mine);
-            Run(async () => { await api.ReleaseAllAsync(); return 0; });
+            Run(() => api.ReleaseAllAsync());
             _host.Gui(() => Session.SetToken(Host.Token));
         }
 
@@ -136,7 +136,7 @@ namespace DalvaNo.Tests
             Assert.Equal(Host.Me, Claims("09/27").Thl.Callsign);
             _host.Gui(() => { Tree.SelectedNode = Node("XDVN", "09/27", thl: true); Call(Tree, "OnKeyDown", new KeyEventArgs(Keys.Delete)); });
             Assert.True(_host.Until(() => !Session.Airports.ContainsKey("XDVN")));
-            Assert.Empty(Run(() => _host.Other().GetClaimsAsync("XDVN")));
+            Assert.Empty(_host.ServerClaims());
             Assert.True(_host.Until(() => Field<Airport>(Map, "_ap") == Session.Airports["XTST"].Geom));
         }
 
@@ -163,11 +163,11 @@ namespace DalvaNo.Tests
         public void AClaimThatIsRefusedOrNotConnectedIsUndone()
         {
             _host.Gui(() => Session.AddAirport("XDVN"));
-            Run(async () => { await _host.Other().ClaimAsync("XDVN", "18/36", "XDVN_APP", 5); return 0; });
+            Run(() => _host.Other().ClaimAsync("XDVN", "18/36", "XDVN_APP", 5));
             _host.Gui(() => Node("XDVN", "18/36").Checked = true);
             Assert.True(_host.Until(() => _host.Log.ToString().Contains("\"runway\":\"18/36\",\"callsign\":\"XDVN_TWR\"") && !Node("XDVN", "18/36").Checked));
             Assert.Equal("XDVN_APP", Claims("18/36").Bar.Callsign);
-            Run(async () => { await _host.Other().ReleaseAllAsync(); return 0; });
+            Run(() => _host.Other().ReleaseAllAsync());
 
             _host.Gui(() => { Network.Disconnect(); Node("XDVN", "09/27").Checked = true; Network.Connect(Host.Me); });
             Assert.False(Node("XDVN", "09/27").Checked);
@@ -251,7 +251,7 @@ namespace DalvaNo.Tests
             _host.Gui(() => Session.AddAirport("XDVN"));
             int beats = _host.Log.ToString().Split('\n').Count(l => l.StartsWith("POST /api/claims/heartbeat"));
             bool b1 = Server("B1") == true;
-            Run(async () => { await _host.Other().SetBarStateAsync("XDVN", "B1", !b1); return 0; });
+            Run(() => _host.Other().SetBarStateAsync("XDVN", "B1", !b1));
             var bar = Session.Airports["XDVN"].Geom.Holds.Single(h => h.Id == "B1");
             Assert.True(_host.Until(() => bar.On == !b1));
             Assert.True(_host.Until(() => _host.Log.ToString().Split('\n').Count(l => l.StartsWith("POST /api/claims/heartbeat")) > beats, 25));
@@ -268,12 +268,8 @@ namespace DalvaNo.Tests
         public void ThlLightsForALinedUpAircraftWithTrafficAheadAndGoesOffWhenReleased()
         {
             _host.Gui(async () => { await Session.AddAirport("XDVN"); await Session.ClaimReleaseThl("XDVN", "09/27", true); });
-            foreach (var (cs, lon) in new[] { ("QFA1", 19.9903), ("VOZ2", 19.998) })
-                _host.Gui(() => _host.Main.Plugins[0].OnRadarTrackUpdate(new RDP.RadarTrack
-                {
-                    ActualAircraft = new NetworkPilot { Callsign = cs }, LatLong = new Coordinate { Latitude = 10.0, Longitude = lon },
-                    GroundSpeed = 0, Heading = 90, CorrectedAltitude = 20
-                }));
+            _host.Radar("QFA1", 10.0, 19.9903);
+            _host.Radar("VOZ2", 10.0, 19.998);
             Assert.True(_host.Until(() => _host.Log.ToString().Contains("{\"id\":\"THL-09\",\"on\":true,\"len\":1500}")));
             Assert.Null(Server("THL-27"));
             Assert.True(_host.Until(() => Field<System.Collections.Generic.List<ThlDrawItem>>(Map, "_thl").Any(t => t.Name == "09" && t.On && t.HazardPos != null)));

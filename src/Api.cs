@@ -105,7 +105,8 @@ namespace DalvaNo
         {
             var body = await SendAsync(Req(HttpMethod.Get, "/api/status/" + icao));
             var tok = JToken.Parse(body);
-            var node = tok as JObject ?? tok["status"] as JObject;
+            // The wrapper is an object too, so the "status" field is tried first.
+            var node = tok["status"] as JObject ?? tok as JObject;
             var map = new Dictionary<string, bool>();
             if (node == null) return map;
             foreach (var kv in node)

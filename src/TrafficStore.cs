@@ -40,9 +40,10 @@ namespace DalvaNo
             // pruned on read.
             var cutoff = DateTime.UtcNow.AddSeconds(-20);
             // The stale list is copied before removal so entries are not removed while the
-            // dictionary is being enumerated.
+            // dictionary is being enumerated. Each is removed only while it still holds the stale
+            // item, so a position updated in between is kept.
             foreach (var kv in _items.Where(kv => kv.Value.Seen < cutoff).ToList())
-                _items.TryRemove(kv.Key, out _);
+                ((ICollection<KeyValuePair<string, TrafficItem>>)_items).Remove(kv);
             return _items.Values.ToList();
         }
     }

@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -255,6 +259,23 @@ namespace DalvaNo.Tests
             var bar = Session.Airports["XDVN"].Geom.Holds.Single(h => h.Id == "B1");
             Assert.True(_host.Until(() => bar.On == !b1));
             Assert.True(_host.Until(() => _host.Log.ToString().Split('\n').Count(l => l.StartsWith("POST /api/claims/heartbeat")) > beats, 25));
+        }
+
+        [Fact]
+        public void StatusIsReadWhenTheServerWrapsItInAStatusField()
+        {
+            var tcp = new TcpListener(IPAddress.Loopback, 0); tcp.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port + "/"; tcp.Stop();
+            var wrapping = new HttpListener(); wrapping.Prefixes.Add(url); wrapping.Start();
+            Task.Run(() =>
+            {
+                var c = wrapping.GetContext();
+                var body = Encoding.UTF8.GetBytes("{ \"status\": { \"A1\": true, \"B1\": { \"on\": true }, \"B2\": false } }");
+                c.Response.OutputStream.Write(body, 0, body.Length); c.Response.Close();
+            });
+            var status = Run(() => new Api(url).GetStatusAsync("XDVN"));
+            wrapping.Stop();
+            Assert.Equal(new Dictionary<string, bool> { ["A1"] = true, ["B1"] = true, ["B2"] = false }, status);
         }
 
         [Fact]

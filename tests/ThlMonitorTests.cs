@@ -3,7 +3,7 @@ using Xunit;
 
 namespace DalvaNo.Tests
 {
-    /// <summary>The rules the THL monitor rests on (src/HaloMath.cs), on a made-up airport: runway
+    /// <summary>The rules the THL monitor rests on (src/ThlMonitor.cs), on a made-up airport: runway
     /// 09/27 runs east 2.2 km, 18/36 south across its middle.</summary>
     public class ThlMonitorTests
     {

@@ -190,7 +190,7 @@ namespace DalvaNo
                     if (poly.Count >= 2) g.DrawLines(txB, Project(poly));
 
             // Runways, width in meters converted to pixels so they scale with zoom.
-            double metersPerPixel = BaseScale() * _zoom / 111320.0;
+            double pixelsPerMeter = BaseScale() * _zoom / 111320.0;
             using (var rwPen = new Pen(Color.FromArgb(120, 128, 142)) { StartCap = LineCap.Flat, EndCap = LineCap.Flat })
                 foreach (var rw in _ap.Runways)
                 {
@@ -198,7 +198,7 @@ namespace DalvaNo
                     var b = GeoToScreen(rw.B[0], rw.B[1]);
                     // The 2 px floor keeps runways visible when zoomed far out. Example: at 20 px
                     // per 100 m a 45 m runway draws 9 px wide.
-                    rwPen.Width = (float)Math.Max(2, rw.Width * metersPerPixel);
+                    rwPen.Width = (float)Math.Max(2, rw.Width * pixelsPerMeter);
                     g.DrawLine(rwPen, a, b);
                     if (!string.IsNullOrEmpty(rw.Name))
                         TextRenderer.DrawText(g, rw.Name, Font, Point.Round(new PointF((a.X + b.X) / 2, (a.Y + b.Y) / 2)),
@@ -299,7 +299,7 @@ namespace DalvaNo
             var live = TrafficStore.Snapshot();
             if (live.Count == 0) return;
             bool show = Session.Settings.ShowXpgStatus;
-            var mine = Session.ActiveCallsigns;
+            var clients = Session.ActiveCallsigns;
             using (var mover = new SolidBrush(Color.FromArgb(39, 209, 124)))
             using (var still = new SolidBrush(Color.FromArgb(90, 200, 255)))
             using (var ownPen = new Pen(Color.FromArgb(39, 209, 124), 1.6f))
@@ -315,7 +315,7 @@ namespace DalvaNo
                     g.FillEllipse(t.GroundSpeed > 5 ? mover : still, c.X - 3, c.Y - 3, 6, 6);
                     // The own-traffic ring appears only when the ShowXpgStatus setting is on and
                     // the callsign is in the active set.
-                    if (show && mine != null && mine.Contains(t.Callsign))
+                    if (show && clients != null && clients.Contains(t.Callsign))
                         g.DrawEllipse(ownPen, c.X - 6, c.Y - 6, 12, 12);
                     TextRenderer.DrawText(g, t.Callsign, Font, Point.Round(new PointF(c.X + 5, c.Y - 7)),
                         Color.FromArgb(200, 220, 235));

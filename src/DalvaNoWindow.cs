@@ -19,7 +19,7 @@ namespace DalvaNo
         private readonly NumericUpDown _autoDelay;
         private readonly CheckBox _thlSound;
         private readonly CheckBox _showXpg;
-        private readonly NumericUpDown _thlWin;
+        private readonly NumericUpDown _thlHorizon;
         private readonly Label _update;
         /// <summary>
         /// While true, Tree_AfterCheck ignores check changes, so rebuilds, syncs and reverts never
@@ -42,9 +42,9 @@ namespace DalvaNo
 
             // top bar
             var top = new Panel { Dock = DockStyle.Top, Height = 72, BackColor = Color.FromArgb(16, 21, 32) };
-            var tl = new Label { Text = "Token", AutoSize = true, ForeColor = Color.Gainsboro, Left = 8, Top = 14 };
+            var tokenLbl = new Label { Text = "Token", AutoSize = true, ForeColor = Color.Gainsboro, Left = 8, Top = 14 };
             _tokenBox = new TextBox { Left = 50, Top = 11, Width = 170, UseSystemPasswordChar = true, Text = Session.Settings.Token };
-            var tk = new Button { Text = "Save", Left = 226, Top = 9, Width = 48 };
+            var saveBtn = new Button { Text = "Save", Left = 226, Top = 9, Width = 48 };
             _auto = new CheckBox { Text = "Auto", AutoSize = true, ForeColor = Color.Gainsboro, Left = 290, Top = 13, Checked = Session.Settings.Auto };
             // The stored value is clamped to the control's 10–60 range first, because a Value
             // outside Minimum..Maximum throws.
@@ -55,9 +55,9 @@ namespace DalvaNo
             _showXpg = new CheckBox { Text = "XPG status", AutoSize = true, ForeColor = Color.Gainsboro, Left = 110, Top = 46, Checked = Session.Settings.ShowXpgStatus };
             var thLbl = new Label { Text = "THL horizon", AutoSize = true, ForeColor = Color.Gainsboro, Left = 263, Top = 47 };
             // Clamped to 3–30 for the same reason as the auto delay.
-            _thlWin = new NumericUpDown { Left = 463, Top = 44, Width = 46, Minimum = 3, Maximum = 30, Value = Math.Min(30, Math.Max(3, Session.Settings.ThlHorizon)) };
+            _thlHorizon = new NumericUpDown { Left = 463, Top = 44, Width = 46, Minimum = 3, Maximum = 30, Value = Math.Min(30, Math.Max(3, Session.Settings.ThlHorizon)) };
             var wLbl = new Label { Text = "s", AutoSize = true, ForeColor = Color.Gainsboro, Left = 513, Top = 47 };
-            top.Controls.AddRange(new Control[] { tl, _tokenBox, tk, _auto, _autoDelay, sLbl, _status, _thlSound, _showXpg, thLbl, _thlWin, wLbl });
+            top.Controls.AddRange(new Control[] { tokenLbl, _tokenBox, saveBtn, _auto, _autoDelay, sLbl, _status, _thlSound, _showXpg, thLbl, _thlHorizon, wLbl });
 
             // left: airport add + runway tree
             var left = new Panel { Dock = DockStyle.Left, Width = 180, BackColor = Color.FromArgb(13, 17, 26) };
@@ -97,12 +97,12 @@ namespace DalvaNo
             {
                 if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; await AddAirport(); }
             };
-            tk.Click += (s, e) => { Session.SetToken(_tokenBox.Text); SetStatus("token saved"); };
+            saveBtn.Click += (s, e) => { Session.SetToken(_tokenBox.Text); SetStatus("token saved"); };
             _auto.CheckedChanged += (s, e) => { Session.Settings.Auto = _auto.Checked; Session.Settings.Save(); };
             _autoDelay.ValueChanged += (s, e) => { Session.Settings.AutoDelay = (int)_autoDelay.Value; Session.Settings.Save(); };
             _thlSound.CheckedChanged += (s, e) => { Session.Settings.ThlSound = _thlSound.Checked; Session.Settings.Save(); };
             _showXpg.CheckedChanged += (s, e) => { Session.Settings.ShowXpgStatus = _showXpg.Checked; Session.Settings.Save(); _map.Invalidate(); };
-            _thlWin.ValueChanged += (s, e) => { Session.Settings.ThlHorizon = (int)_thlWin.Value; Session.Settings.Save(); };
+            _thlHorizon.ValueChanged += (s, e) => { Session.Settings.ThlHorizon = (int)_thlHorizon.Value; Session.Settings.Save(); };
 
             RebuildTree();
             ShowAirport(Session.Selected);

@@ -221,7 +221,7 @@ namespace DalvaNo
             if (!have) return R;
             R.armed = armed;
 
-            double best = 1e18; bool onipRwy = false; string hz = ""; bool predicted = false; bool found = false;
+            double best = 1e18; bool hazardInPos = false; string hz = ""; bool predicted = false; bool found = false;
             foreach (var id in seen)
             {
                 if (id == armed) continue;
@@ -242,25 +242,25 @@ namespace DalvaNo
                     // A departing roll ahead counts as clear only if all of these hold: it moves
                     // mostly along the runway, it is faster than V_DEP, it is not braking harder
                     // than RTO_DECEL, and it will pass DEP_CLEAR within AS_LEAD seconds.
-                    bool runRAW = Math.Abs(sbB)>=Math.Abs(tbB) && sbB>P.V_DEP && AccelOf(id)>-P.RTO_DECEL;
-                    double reachDispClear = sB>=P.DEP_CLEAR ? 0 : (P.DEP_CLEAR - sB)/Math.Max(0.3,sbB);
-                    if (!(runRAW && reachDispClear<=P.AS_LEAD)) onRwy=true;
+                    bool rolling = Math.Abs(sbB)>=Math.Abs(tbB) && sbB>P.V_DEP && AccelOf(id)>-P.RTO_DECEL;
+                    double reachDepClear = sB>=P.DEP_CLEAR ? 0 : (P.DEP_CLEAR - sB)/Math.Max(0.3,sbB);
+                    if (!(rolling && reachDepClear<=P.AS_LEAD)) onRwy=true;
                 } else if (Math.Abs(tB)<P.CROSS_NEAR) { double horB=gsB*Math.Sin(hrad), upB=gsB*Math.Cos(hrad), vt=horB*perpX+upB*perpY, approachB=-ThlMath.Sgn(tB)*vt;
                     if (approachB>0.5) { double axb=AccelOf(id)*Math.Sin(hrad), ayb=AccelOf(id)*Math.Cos(hrad), accB=-ThlMath.Sgn(tB)*(axb*perpX+ayb*perpY);
                         // It is flagged as predicted if it would reach the widened strip edge
                         // within HORIZON seconds. SolveKin returns INF when braking stops it
                         // short.
                         if (ThlMath.SolveKin(Math.Abs(tB)-wEx, approachB, accB) < P.HORIZON) { onRwy=true; pred=true; } } }
-                // The nearest hazard ahead wins. onipRwy marks a hazard that is itself lined up
+                // The nearest hazard ahead wins. hazardInPos marks a hazard that is itself lined up
                 // and slow, and only then is hazardT reported.
-                if (onRwy && sB < best) { best=sB; hz=id; predicted=pred; found=true; onipRwy=Math.Abs(tB)<=r.halfW && Math.Abs(diffB)<=P.ALIGN && gsB<=P.V_INPOS; }
+                if (onRwy && sB < best) { best=sB; hz=id; predicted=pred; found=true; hazardInPos=Math.Abs(tB)<=r.halfW && Math.Abs(diffB)<=P.ALIGN && gsB<=P.V_INPOS; }
             }
             // Second leg: an aircraft on a DIFFERENT runway that crosses this runway ahead of the armed aircraft.
             double xT; string xhz = IntersectionConflict(r, armS, armAlt, out xT);
             // A crossing conflict replaces the hazard only when its crossing point lies nearer
             // than the nearest on-runway hazard.
-            if (!string.IsNullOrEmpty(xhz) && xT < best) { best = xT; hz = xhz; predicted = true; found = true; onipRwy = false; }
-            if (found) { R.on = true; R.hazard = hz; R.predicted = predicted; R.hazardT = onipRwy ? best : 0; }
+            if (!string.IsNullOrEmpty(xhz) && xT < best) { best = xT; hz = xhz; predicted = true; found = true; hazardInPos = false; }
+            if (found) { R.on = true; R.hazard = hz; R.predicted = predicted; R.hazardT = hazardInPos ? best : 0; }
             return R;
         }
 
@@ -291,12 +291,10 @@ namespace DalvaNo
             // example, rbX = 30 and rbEx = -90 give w = 0.25.
             double w = rbX/(rbX-rbEx);
             tXa = rbY + w*(rbEy-rbY);
-            double tRel, sRel;
-            // Goes back to lat/lon so the crossing point can be projected into rB's frame. The
-            // outputs are lat then lon, despite their names.
-            rA.LatLon(tXa, 0, out tRel, out sRel);                              // crossing point as lat/lon
-            rB.St(tRel, sRel, out _, out double s2);
-            sXb = s2;
+            double xLat, xLon;
+            // Goes back to lat/lon so the crossing point can be projected into rB's frame.
+            rA.LatLon(tXa, 0, out xLat, out xLon);                              // crossing point as lat/lon
+            rB.St(xLat, xLon, out _, out sXb);
             // The crossing sine widens the window for oblique crossings. At 90° with both
             // half-widths 25 m: 25/1 + 12.5 + 40 = 77.5 m either side of tXa.
             halfA = rB.halfW/cross + 0.5*rA.halfW + P.WIN_PAD;

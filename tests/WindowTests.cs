@@ -78,7 +78,7 @@ namespace DalvaNo.Tests
                 Field<NumericUpDown>(_w, "_autoDelay").Value = delay;
                 Field<CheckBox>(_w, "_thlSound").Checked = sound;
                 Field<CheckBox>(_w, "_showXpg").Checked = xpg;
-                Field<NumericUpDown>(_w, "_thlWin").Value = horizon;
+                Field<NumericUpDown>(_w, "_thlHorizon").Value = horizon;
             });
             Set(true, 20, true, false, 7);
             var saved = Settings.Load();

@@ -40,8 +40,7 @@ namespace DalvaNo
 
         private HttpRequestMessage Req(HttpMethod m, string path, object body = null)
         {
-            // The client is created fresh for each call because a request message can be sent only
-            // once.
+            // A new request message is built for each call because one can be sent only once.
             var r = new HttpRequestMessage(m, _host + path);
             if (!string.IsNullOrEmpty(token))
                 r.Headers.Add("Authorization", "Bearer " + token);
@@ -119,7 +118,7 @@ namespace DalvaNo
         {
             var body = await SendAsync(Req(HttpMethod.Get, "/api/dalvano-active"));
             // Callsigns are compared without regard to case, and empty ones are dropped.
-            var set = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var arr = JToken.Parse(body)["callsigns"] as JArray;
             if (arr != null) foreach (var cs in arr) { var s=(string)cs; if (!string.IsNullOrEmpty(s)) set.Add(s); }
             return set;

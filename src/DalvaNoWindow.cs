@@ -224,8 +224,8 @@ namespace DalvaNo
                 {
                     // A null result at 6 or more airports is taken as the limit being reached; any
                     // other null clears the status line.
-                    SetStatus(Session.Airports.Count >= 6
-                        ? "max " + 6 + " airports" : "");
+                    SetStatus(Session.Airports.Count >= Session.MAX_AIRPORTS
+                        ? "max " + Session.MAX_AIRPORTS + " airports" : "");
                     return;
                 }
                 // The box is cleared only after a successful add, so a failed code stays there to

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace DalvaNo
 {
@@ -66,7 +67,7 @@ namespace DalvaNo
         public ThlObs last;
         public bool have;
         public double accel; // [m/s2]
-        readonly System.Collections.Generic.List<double[]> gsHist = new System.Collections.Generic.List<double[]>();
+        readonly List<double[]> gsHist = new List<double[]>();
         public void Update(ThlObs o, double gsWin)
         {
             last = o; have = true;
@@ -149,11 +150,11 @@ namespace DalvaNo
     public class ThlMonitor
     {
         public ThlParams P = new ThlParams();
-        public System.Collections.Generic.List<ThlRunway> runways = new System.Collections.Generic.List<ThlRunway>();
-        readonly System.Collections.Generic.Dictionary<string, ThlTrack> tracks = new System.Collections.Generic.Dictionary<string, ThlTrack>();
-        readonly System.Collections.Generic.Dictionary<string, ThlObs> seenObs = new System.Collections.Generic.Dictionary<string, ThlObs>();
-        readonly System.Collections.Generic.List<string> seen = new System.Collections.Generic.List<string>();
-        readonly System.Collections.Generic.Dictionary<string, Hold> dwell = new System.Collections.Generic.Dictionary<string, Hold>();
+        public List<ThlRunway> runways = new List<ThlRunway>();
+        readonly Dictionary<string, ThlTrack> tracks = new Dictionary<string, ThlTrack>();
+        readonly Dictionary<string, ThlObs> seenObs = new Dictionary<string, ThlObs>();
+        readonly List<string> seen = new List<string>();
+        readonly Dictionary<string, Hold> dwell = new Dictionary<string, Hold>();
         class Hold { public ThlResult last; public double lastOn = -1e9; }
 
         /// <summary>The current filtered track position for a callsign (NOT the dwell-held verdict —
@@ -174,7 +175,7 @@ namespace DalvaNo
         public void Feed(string cs, ThlObs o) { ThlTrack tr; if (!tracks.TryGetValue(cs, out tr)) { tr = new ThlTrack(); tracks[cs] = tr; } tr.Update(o, P.GS_WIN); seen.Add(cs); seenObs[cs] = o; }
         public void EndTick(double now)
         {
-            var drop = new System.Collections.Generic.List<string>();
+            var drop = new List<string>();
             // Tracks not fed for more than STALE seconds are dropped. Collecting keys first avoids
             // modifying the dictionary while iterating it.
             foreach (var kv in tracks) if (now - kv.Value.last.t > P.STALE) drop.Add(kv.Key);
@@ -221,7 +222,7 @@ namespace DalvaNo
             if (!have) return R;
             R.armed = armed;
 
-            double best = 1e18; bool hazardInPos = false; string hz = ""; bool predicted = false; bool found = false;
+            double best = ThlMath.INF; bool hazardInPos = false; string hz = ""; bool predicted = false; bool found = false;
             foreach (var id in seen)
             {
                 if (id == armed) continue;

@@ -304,9 +304,10 @@ namespace DalvaNo
                 // Stored keys are "ICAO|barId"; the split uses the first '|' only. As in ToggleBar,
                 // the bar is switched on only while this session still holds the airport and one
                 // of the bar's runways.
+                string icao = key.Substring(0, i), barId = key.Substring(i + 1);
                 AirportState st;
-                if (!Airports.TryGetValue(key.Substring(0, i), out st) || !st.Geom.Holds.Any(h => h.Id == key.Substring(i + 1) && h.Runways.Any(r => st.MyRunways.Contains(r)))) continue;
-                try { await Api.SetBarStateAsync(key.Substring(0, i), key.Substring(i + 1), true); } catch { }
+                if (!Airports.TryGetValue(icao, out st) || !st.Geom.Holds.Any(h => h.Id == barId && h.Runways.Any(r => st.MyRunways.Contains(r)))) continue;
+                try { await Api.SetBarStateAsync(icao, barId, true); } catch { }
             }
         }
 
